@@ -73,6 +73,30 @@ namespace IomAutomatedCryoBoxRCW
         public virtual extern void Insert();
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void Retract();
+        [method: MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        public virtual extern event IAutomatedCryoBoxEvents_StateChangedEventHandler StateChanged;
+        [method: MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        public virtual extern event IAutomatedCryoBoxEvents_RestrictionsChangedEventHandler RestrictionsChanged;
+    }
+
+    /// <summary>
+    /// The coclass interface: <c>new CAutomatedCryoBox()</c> creates the COM component through
+    /// CAutomatedCryoBoxClass.
+    /// </summary>
+    [ComImport, Guid("F4C07F40-1DC7-45DA-9821-6993949A9D93"), CoClass(typeof(CAutomatedCryoBoxClass))]
+    public interface CAutomatedCryoBox : IAutomatedCryoBox, IAutomatedCryoBoxEvents_Event
+    {
+    }
+
+    /// <summary>
+    /// The .NET events of the IAutomatedCryoBoxEvents source interface. The runtime serves them
+    /// through the event provider named here.
+    /// </summary>
+    [ComEventInterface(typeof(IAutomatedCryoBoxEvents), typeof(IAutomatedCryoBoxEvents_EventProvider)), ComVisible(false)]
+    public interface IAutomatedCryoBoxEvents_Event
+    {
+        event IAutomatedCryoBoxEvents_StateChangedEventHandler StateChanged;
+        event IAutomatedCryoBoxEvents_RestrictionsChangedEventHandler RestrictionsChanged;
     }
 
     [ComVisible(false)]
