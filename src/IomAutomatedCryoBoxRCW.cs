@@ -215,9 +215,7 @@ namespace IomAutomatedCryoBoxRCW
         private void Init()
         {
             IConnectionPoint cp = null;
-            Guid riid = new Guid(new byte[] { 
-                0xea, 3, 0x22, 0x83, 0x9c, 0x6a, 0x54, 0x41, 0xb3, 0x7c, 0x92, 0x41, 0x79, 0xb9, 0x4c, 0xb6
-             });
+            Guid riid = typeof(IAutomatedCryoBoxEvents).GUID;
             ((IConnectionPointContainer)this.m_wkConnectionPointContainer.Target).FindConnectionPoint(ref riid, out cp);
             this.m_ConnectionPoint = cp;
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
