@@ -161,11 +161,9 @@ namespace IomAutomatedCryoBoxRCW
                     this.Init();
                 }
                 IAutomatedCryoBoxEvents_SinkHelper helper = new IAutomatedCryoBoxEvents_SinkHelper();
-                int pdwCookie = 0;
                 // Each handler gets its own sink and its own Advise cookie, so Unadvise can detach
                 // exactly that sink. If Advise throws, the sink is never added to the list.
-                this.m_ConnectionPoint.Advise(helper, out pdwCookie);
-                helper.m_dwCookie = pdwCookie;
+                this.m_ConnectionPoint.Advise(helper, out helper.m_dwCookie);
                 // The delegate is assigned after Advise. Until then, the null check drops any
                 // callback that reaches this sink.
                 helper.m_RestrictionsChangedDelegate = handler;
@@ -187,9 +185,7 @@ namespace IomAutomatedCryoBoxRCW
                     this.Init();
                 }
                 IAutomatedCryoBoxEvents_SinkHelper helper = new IAutomatedCryoBoxEvents_SinkHelper();
-                int pdwCookie = 0;
-                this.m_ConnectionPoint.Advise(helper, out pdwCookie);
-                helper.m_dwCookie = pdwCookie;
+                this.m_ConnectionPoint.Advise(helper, out helper.m_dwCookie);
                 helper.m_StateChangedDelegate = handler;
                 this.m_aEventSinkHelpers.Add(helper);
             }
@@ -214,10 +210,8 @@ namespace IomAutomatedCryoBoxRCW
 
         private void Init()
         {
-            IConnectionPoint cp = null;
             Guid riid = typeof(IAutomatedCryoBoxEvents).GUID;
-            ((IConnectionPointContainer)this.m_wkConnectionPointContainer.Target).FindConnectionPoint(ref riid, out cp);
-            this.m_ConnectionPoint = cp;
+            ((IConnectionPointContainer)this.m_wkConnectionPointContainer.Target).FindConnectionPoint(ref riid, out this.m_ConnectionPoint);
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
