@@ -1,6 +1,5 @@
 namespace IomAutomatedCryoBoxRCW
 {
-    using System;
     using System.Runtime.InteropServices;
     using System.Threading;
 

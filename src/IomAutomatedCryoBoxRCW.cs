@@ -1,11 +1,9 @@
 namespace IomAutomatedCryoBoxRCW
 {
     using System;
-    using System.Diagnostics.CodeAnalysis;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Runtime.InteropServices.ComTypes;
-    using System.Security.Permissions;
     using System.Threading;
 
     /// <summary>
@@ -132,7 +130,7 @@ namespace IomAutomatedCryoBoxRCW
             }
         }
 
-        public void StateChanged(IomAutomatedCryoBoxRCW.enAutomatedCryoBoxState val)
+        public void StateChanged(enAutomatedCryoBoxState val)
         {
             if (this.m_StateChangedDelegate != null)
             {
