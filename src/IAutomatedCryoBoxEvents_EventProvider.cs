@@ -37,8 +37,7 @@ namespace IomAutomatedCryoBoxRCW
         /// Unadvises every sink still advised and releases the connection point, under the same
         /// lock as add and remove. With no connection point nothing is subscribed.
         /// </summary>
-#pragma warning disable 0465 // A plain method that Dispose calls, not a destructor.
-        private void Finalize()
+        private void UnadviseAll()
         {
             try
             {

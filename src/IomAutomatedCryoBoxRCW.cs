@@ -202,7 +202,7 @@ namespace IomAutomatedCryoBoxRCW
 
         public void Dispose()
         {
-            this.Finalize();
+            this.UnadviseAll();
             GC.SuppressFinalize(this);
         }
 
